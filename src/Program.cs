@@ -6,11 +6,12 @@ using System.Threading.Tasks;
 namespace PortableUpdateManager
 {
     // ------------------------------------------------------------------
-    //  명령줄 시작점: merge (3방향 DB 병합)
+    //  명령줄 시작점: merge (3방향 DB 병합), check (버전 확인 브라우저 제어)
     // ------------------------------------------------------------------
     internal static class Program
     {
-        private const string Usage = "사용법: PortableUpdateManager merge KNOWN THEIRS MINE [OWN]";
+        private const string Usage = "사용법: PortableUpdateManager merge KNOWN THEIRS MINE [OWN]\n" +
+                                     "        PortableUpdateManager check ITEMS";
 
         public static async Task<int> Main(string[] args)
         {
@@ -24,6 +25,11 @@ namespace PortableUpdateManager
                     Console.WriteLine(Json.Stringify(merged, 2));
                     return 0;
                 }
+                if (args.Length == 2 && args[0] == "check")
+                {
+                    await Check(ReadJson(args[1]));
+                    return 0;
+                }
             }
             catch (InvalidOperationException ex)
             {
@@ -32,6 +38,41 @@ namespace PortableUpdateManager
             }
             Console.Error.WriteLine(Usage);
             return 2;
+        }
+
+        // 선택한 프로그램의 링크를 확인용 창에 열고, stdin 에서 한 줄에 하나씩 받은 id 의 탭을 닫는다.
+        private static async Task Check(object items)
+        {
+            var check = new VersionCheck(Script("enum"), Script("capture"), Script("close"), toFront =>
+            {
+                // The console has no popup window to raise.
+            });
+            try
+            {
+                var result = await check.Start(items);
+                Console.WriteLine(Json.Stringify(result, 0));
+                var sessionId = result["sessionId"] as string;
+                string line;
+                while (sessionId != null && (line = Console.ReadLine()) != null)
+                {
+                    result = await check.CloseTab(sessionId, line);
+                    Console.WriteLine(Json.Stringify(result, 0));
+                    if ((bool)result["sessionEnded"]) break;
+                }
+            }
+            finally { check.Dispose(); }
+        }
+
+        /// <summary>
+        /// An embedded script from Scripts/, with the shared part of common.ps1 in front.
+        /// </summary>
+        internal static string Script(string name)
+        {
+            var text = "";
+            foreach (var part in new[] { "common", name })
+                using (var stream = typeof(Program).Assembly.GetManifestResourceStream("PortableUpdateManager.Scripts." + part + ".ps1"))
+                using (var reader = new StreamReader(stream, Encoding.UTF8)) text += reader.ReadToEnd() + "\n";
+            return text;
         }
 
         /// <summary>

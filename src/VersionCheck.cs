@@ -404,6 +404,8 @@ namespace PortableUpdateManager
             if (ended && current == session) current = null;
             popupToFront.Invoke(true);
             var response = Ok().Set("sessionEnded", ended);
+            // A repeated close is passed on, so the caller can tell it from a real one.
+            if (result["alreadyHandled"] is bool) response.Set("alreadyHandled", true);
             return result["warning"] is string ? response.Set("warning", result["warning"]) : response;
         }
 
