@@ -80,7 +80,7 @@ namespace PortableUpdateManager
         private static bool More(string s, ref int pos, char close)
         {
             SkipSpace(s, ref pos);
-            if (pos < s.Length && s[pos] == ',') { pos++; return true; }
+            if (Literal(s, ref pos, ",")) return true;
             Expect(s, ref pos, close);
             return false;
         }
@@ -95,12 +95,11 @@ namespace PortableUpdateManager
         private static object ParseValue(string s, ref int pos)
         {
             SkipSpace(s, ref pos);
-            if (pos < s.Length && s[pos] == '{')
+            if (Literal(s, ref pos, "{"))
             {
                 var obj = new JObject();
-                pos++;
                 SkipSpace(s, ref pos);
-                if (pos < s.Length && s[pos] == '}') { pos++; return obj; }
+                if (Literal(s, ref pos, "}")) return obj;
                 do
                 {
                     SkipSpace(s, ref pos);
@@ -110,12 +109,11 @@ namespace PortableUpdateManager
                 } while (More(s, ref pos, '}'));
                 return obj;
             }
-            if (pos < s.Length && s[pos] == '[')
+            if (Literal(s, ref pos, "["))
             {
                 var list = new List<object>();
-                pos++;
                 SkipSpace(s, ref pos);
-                if (pos < s.Length && s[pos] == ']') { pos++; return list; }
+                if (Literal(s, ref pos, "]")) return list;
                 do list.Add(ParseValue(s, ref pos)); while (More(s, ref pos, ']'));
                 return list;
             }
