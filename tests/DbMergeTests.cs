@@ -18,7 +18,7 @@ namespace PortableUpdateManager.Tests
         }
 
         /// <summary>Each program as id:version, in merged order.</summary>
-        private static string Summary(JObject merged)
+        internal static string Summary(JObject merged)
         {
             return string.Join(",", DbMerge.Programs(merged).Select(p => ((JObject)p)["id"] + ":" + ((JObject)p)["version"]));
         }

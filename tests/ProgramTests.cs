@@ -50,8 +50,7 @@ namespace PortableUpdateManager.Tests
             var result = Run("", "merge", known, theirs, mine);
             Assert.Equal(0, result.Item1);
             var merged = (JObject)Json.Parse(result.Item2);
-            Assert.Equal("a:2,b:3,m:1,r:1", string.Join(",", DbMerge.Programs(merged).ConvertAll(
-                p => ((JObject)p)["id"] + ":" + ((JObject)p)["version"])));
+            Assert.Equal("a:2,b:3,m:1,r:1", DbMergeTests.Summary(merged));
             Assert.Equal(5.0, merged["dataVersion"]);
         }
 
