@@ -52,14 +52,14 @@ namespace PortableUpdateManager
             // left unpaired, because a renamed remote item now has a known id and is skipped.
             foreach (var criterion in new[] { "name", "url" })
             {
-                var unknownKnown = new Dictionary<string, Queue<string>>(StringComparer.Ordinal);
+                var unpairedKnown = new Dictionary<string, Queue<string>>(StringComparer.Ordinal);
                 foreach (var item in Programs(known))
                 {
                     var value = Text(item, criterion);
                     // Empty values never pair. Equal values are handed out in known-list order.
                     if (matchedTheirIds.Contains(Id(item)) || value.Length == 0) continue;
                     Queue<string> ids;
-                    if (!unknownKnown.TryGetValue(value, out ids)) unknownKnown[value] = ids = new Queue<string>();
+                    if (!unpairedKnown.TryGetValue(value, out ids)) unpairedKnown[value] = ids = new Queue<string>();
                     ids.Enqueue(Id(item));
                 }
 
@@ -78,7 +78,7 @@ namespace PortableUpdateManager
                 {
                     Queue<string> ids;
                     var value = Text(item, criterion);
-                    if (knownById.ContainsKey(Id(item)) || !unknownKnown.TryGetValue(value, out ids) || ids.Count == 0) continue;
+                    if (knownById.ContainsKey(Id(item)) || !unpairedKnown.TryGetValue(value, out ids) || ids.Count == 0) continue;
                     // A url pairs only when it is unique on both sides. For example, two new
                     // remote items sharing one url both keep their remote ids.
                     if (criterion == "url" && (ids.Count != 1 || unknownRemoteCounts[value] != 1)) continue;
@@ -122,10 +122,10 @@ namespace PortableUpdateManager
                         // theirs, the local value still equals known, and own.Replaced does not
                         // flag that remote value. Example: known "1.0", mine "1.0", theirs "1.1"
                         // gives "1.1". If mine is "1.2", the result is "1.2".
-                        bool local = bs != null && ts != null
+                        bool takeRemote = bs != null && ts != null
                                      && (string)ms[f] == (string)bs[f]
                                      && !own.Replaced(id, f, (string)ts[f]);
-                        entry.Set(f, local ? ts[f] : ms[f]);
+                        entry.Set(f, takeRemote ? ts[f] : ms[f]);
                     }
                     mineEntries[id] = entry;
                     mineIds.Add(id);
@@ -160,13 +160,13 @@ namespace PortableUpdateManager
             }
 
             var settings = new JObject();
-            var ks = (JObject)known["settings"];
-            var ts2 = (JObject)theirs["settings"];
-            var ms2 = (JObject)mine["settings"];
+            var knownSettings = (JObject)known["settings"];
+            var theirSettings = (JObject)theirs["settings"];
+            var mineSettings = (JObject)mine["settings"];
             // Only setting keys present locally survive. Each key takes the remote value when the
             // local value is unchanged since known.
-            foreach (var key in new List<string>(ms2.Keys))
-                settings.Set(key, Same(ks[key], ms2[key]) ? ts2[key] : ms2[key]);
+            foreach (var key in new List<string>(mineSettings.Keys))
+                settings.Set(key, Same(knownSettings[key], mineSettings[key]) ? theirSettings[key] : mineSettings[key]);
 
             // dataVersion is always taken from the local copy.
             return new JObject()
@@ -201,12 +201,12 @@ namespace PortableUpdateManager
                 var n = Text(it, "name");
                 var c = Text(it, "color");
                 // A local entry is unchanged when known has the same name with the same color.
-                string kc; bool known_ = k.TryGetValue(n, out kc) && kc == c;
-                string tc; bool ours = t.TryGetValue(n, out tc);
+                string kc; bool unchanged = k.TryGetValue(n, out kc) && kc == c;
+                string tc; bool inTheirs = t.TryGetValue(n, out tc);
                 seen.Add(n);
                 // A changed or new local entry keeps its own color. An unchanged entry follows the
                 // remote color, or is dropped when the remote copy removed it.
-                if (!known_ || ours) result.Add(new JObject().Set("name", n).Set("color", known_ ? tc : c));
+                if (!unchanged || inTheirs) result.Add(new JObject().Set("name", n).Set("color", unchanged ? tc : c));
             }
             foreach (var it in theirs)
                 if (!k.ContainsKey(Text(it, "name")) && seen.Add(Text(it, "name"))) result.Add(it);
