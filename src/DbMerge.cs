@@ -23,7 +23,7 @@ namespace PortableUpdateManager
             return Json.Stringify(a, 0) == Json.Stringify(b, 0);
         }
 
-        public static List<object> Programs(JObject d) { return ((List<object>)d["programs"]); }
+        public static List<object> Programs(JObject d) { return (List<object>)d["programs"]; }
         private static string Id(object p) { return (string)((JObject)p)["id"]; }
         private static string Text(object p, string f) { return (string)((JObject)p)[f]; }
 
@@ -100,7 +100,7 @@ namespace PortableUpdateManager
             var theirById = ById(Programs(theirs));
             var mineById = ById(Programs(mine));
 
-            // 1) 로컬 항목 중 남길 것 — 필드별로 로컬 변경이 없으면 원격 값을 따른다
+            // 로컬 항목 중 남길 것 — 필드별로 로컬 변경이 없으면 원격 값을 따른다
             var mineEntries = new Dictionary<string, JObject>(StringComparer.Ordinal);
             var mineIds = new List<string>();
             foreach (JObject ms in Programs(mine))
@@ -165,7 +165,7 @@ namespace PortableUpdateManager
             var mineSettings = (JObject)mine["settings"];
             // Only setting keys present locally survive. Each key takes the remote value when the
             // local value is unchanged since known.
-            foreach (var key in new List<string>(mineSettings.Keys))
+            foreach (var key in mineSettings.Keys)
                 settings.Set(key, Same(knownSettings[key], mineSettings[key]) ? theirSettings[key] : mineSettings[key]);
 
             // dataVersion is always taken from the local copy.

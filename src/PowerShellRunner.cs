@@ -54,9 +54,9 @@ namespace PortableUpdateManager
                 // 출력 드레인은 stdin 쓰기보다 먼저 시작한다. 스크립트가 종료 코드 전에 stdout을
                 // 파이프 버퍼보다 크게 쓰는 정상 명령을 양쪽 완료 대기에서 서로 막지 않게 한다.
                 var stdout = p.StandardOutput.ReadToEndAsync();
-                // Closing stdin after the body is what lets ReadToEnd in the bootstrap return.
                 var stderr = p.StandardError.ReadToEndAsync();
                 var body = Encoding.ASCII.GetBytes(Convert.ToBase64String(Encoding.UTF8.GetBytes(script)));
+                // Closing stdin after the body is what lets ReadToEnd in the bootstrap return.
                 var stdin = Task.Run(() =>
                 {
                     // Write errors are ignored so that a process that exited early still reports
@@ -83,7 +83,7 @@ namespace PortableUpdateManager
                 // The message is stderr if present, else stdout, else the bare exit code.
                 if (p.ExitCode != 0)
                     throw new InvalidOperationException(
-                        ((error.Length > 0 ? error : (output.Length > 0 ? output : "PowerShell 종료 코드 " + p.ExitCode)))
+                        (error.Length > 0 ? error : output.Length > 0 ? output : "PowerShell 종료 코드 " + p.ExitCode)
                         .Trim());
                 return output.Trim();
             }
