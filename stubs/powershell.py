@@ -35,6 +35,7 @@ def window(s):
 
 
 def enum(s):
+    # On Linux ProcessName keeps the whole "local\Google\...\chrome" of the stand-in's path.
     name = env["PM_BROWSER_PROCESS"].split("\\")[-1]
     windows = [w for w in s["windows"] if w["process"] == name]
     candidates = [w for w in windows if w["hwnd"] not in env["PM_KNOWN_HWNDS"].split(",")]
